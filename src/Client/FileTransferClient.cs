@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using SoldeLin.Compatibility.Wire;
+using static SoldeLin.Compatibility.Wire;
 
 namespace SoldeLin.Client;
 

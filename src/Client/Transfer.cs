@@ -1,5 +1,5 @@
 using System.Threading.Channels;
-using SoldeLin.Compatibility.Wire;
+using static SoldeLin.Compatibility.Wire;
 
 namespace SoldeLin.Client;
 

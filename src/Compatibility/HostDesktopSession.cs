@@ -1,4 +1,3 @@
-using SoldeLin.Protocol;
 using System.Diagnostics;
 using System.Security.Cryptography;
 

@@ -7,17 +7,6 @@ using System.Threading;
 namespace SoldeLin.Compatibility
 {
     /// <summary>
-    /// The Vpx create calls receive these values as (int)kind, so renumbering changes what the
-    /// native library is asked to build.
-    /// </summary>
-    public enum VideoKind
-    {
-        H264 = 10,
-        Vp9 = 6,
-        Vp8 = 12
-    }
-
-    /// <summary>
     /// Wraps one native encoder or decoder. Every call after construction, Dispose included, must
     /// come from the thread that constructed it.
     /// </summary>
@@ -180,16 +169,16 @@ namespace SoldeLin.Compatibility
         /// Field 1 carries Vp9, field 2 H264 and field 5 Vp8. Field 4 holds the preferred codec as
         /// 2, 1 or 4, or 0 when the preferred codec is not supported.
         /// </summary>
-        public SoldeLin.Wire.Writer Advertise()
+        public Wire.Writer Advertise()
         {
-            var value = new SoldeLin.Wire.Writer();
+            var value = new Wire.Writer();
             if (Supports(VideoKind.Vp9)) value.Number(1, 1);
             if (Supports(VideoKind.H264)) value.Number(2, 1);
             if (Supports(VideoKind.Vp8)) value.Number(5, 1);
             value.Number(4, Preferred == VideoKind.H264 && Supports(VideoKind.H264) ? 2u : Preferred == VideoKind.Vp9 && Supports(VideoKind.Vp9) ? 1u : Preferred == VideoKind.Vp8 && Supports(VideoKind.Vp8) ? 4u : 0u);
             return value;
         }
-        public static VideoCapabilities Read(SoldeLin.Wire.Reader capabilities)
+        public static VideoCapabilities Read(Wire.Reader capabilities)
         {
             var kinds = new List<VideoKind>();
             foreach (int field in new[] { 1, 2, 4, 5 }) if (capabilities.Has(field)) capabilities.Unique(field, 0);

@@ -1,5 +1,5 @@
 using System;
-using SoldeLin.Wire;
+using static SoldeLin.Compatibility.Wire;
 
 namespace SoldeLin.Compatibility
 {

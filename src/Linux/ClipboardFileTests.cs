@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using SoldeLin.Client;
 using SoldeLin.Compatibility;
-using SoldeLin.Compatibility.Wire;
+using static SoldeLin.Compatibility.Wire;
 
 namespace SoldeLin.Linux;
 

@@ -1,5 +1,5 @@
 using SoldeLin.Compatibility;
-using SoldeLin.Compatibility.Wire;
+using static SoldeLin.Compatibility.Wire;
 
 namespace SoldeLin.Linux;
 

@@ -7,6 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace SoldeLin.Linux;
 

@@ -10,7 +10,6 @@ using Avalonia.Threading;
 using QRCoder;
 using SoldeLin.Client;
 using SoldeLin.Compatibility;
-using SoldeLin.Media;
 
 namespace SoldeLin.Linux;
 

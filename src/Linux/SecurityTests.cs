@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using SoldeLin.Client;
 using SoldeLin.Compatibility;
-using SoldeLin.Compatibility.Wire;
+using static SoldeLin.Compatibility.Wire;
 
 namespace SoldeLin.Linux;
 

@@ -27,7 +27,7 @@ using QRCoder;
 using System.Runtime.Loader;
 using System.Threading;
 using SoldeLin.Compatibility;
-using SoldeLin.Compatibility.Wire;
+using static SoldeLin.Compatibility.Wire;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
