@@ -77,7 +77,7 @@ internal sealed class SessionReports : IDisposable
     }
 
     internal Entry Begin(string peer, string direction, ulong session, bool direct,
-        string relay, string gateway)
+        string relay = "", string gateway = "")
     {
         var own = identity.Id;
         if (!IdentityMessage.ValidId(peer)) peer = "unknown";

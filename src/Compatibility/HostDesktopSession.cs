@@ -347,7 +347,7 @@ public sealed class HostDesktopSession : DesktopSession, IIncomingPeer, IFileCli
                 if (fileLogin is { } expectedFileLogin && expectedFileLogin != isFileLogin)
                     throw new CryptographicException("Login mode changed");
                 fileLogin = isFileLogin;
-                if (login_result == HostLoginResult.Accepted) break;
+                if (login_result == HostLoginResult.ConsentRequired) break;
                 peer.Send(new Wire.Writer().Message(8, new Wire.Writer().Text(1,
                     login_result == HostLoginResult.PasswordThrottled
                         ? "Password temporarily blocked; owner approval required"

@@ -177,6 +177,7 @@ public sealed class ViewerDesktopSession : DesktopSession {
 
     public ViewerOptions Options { get { lock (optionGate) return options.Copy(); } }
     public bool VideoBackground { get { lock (optionGate) return videoBackground; } }
+    public bool HasPermission(Permission permission) => HasPermission((int)permission);
     public bool HasPermission(int permission) {
         if (permission < 0 || permission >= permissions.Length) return false;
         lock (optionGate) return permissions[permission] ?? permission is 0 or 2 or 3 or 4 or 6;
@@ -633,9 +634,9 @@ public sealed class ViewerDesktopSession : DesktopSession {
         if (value is null) throw new ArgumentNullException(nameof(value));
         if (!CanAnnotate) return false;
         var info = DesktopInfo;
-        // Except for ClearMonitor, the target monitor and its size must match the current display;
+        // Except for Clear, the target monitor and its size must match the current display;
         // a mismatch returns false.
-        if(value.Kind!=DesktopAnnotationKind.ClearMonitor)
+        if(value.Kind!=AnnotationKind.Clear)
             if(info is null||value.Monitor!=info.Current||
                 value.Width!=info.Monitors[info.Current].Width||value.Height!=info.Monitors[info.Current].Height)return false;
         peer!.Send(new Wire.Writer().Message(19,new Wire.Writer().Bytes(1003,value.Encode())).ToArray());

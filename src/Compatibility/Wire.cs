@@ -18,6 +18,8 @@ namespace SoldeLin.Compatibility;
 /// </summary>
 public static class Wire {
  public const int Maximum=16777216;
+ /// <summary>Wire types that Reader accepts for a field.</summary>
+ public static class Type{public const int Bytes=2;}
  /// <summary>
  /// Writes 7 bits per byte, low bits first, with the high bit set on every byte but the last. For
  /// example, 300 is written as 0xAC 0x02.

@@ -11,7 +11,7 @@ namespace SoldeLin.Linux;
 sealed class AnnotationCanvas : Avalonia.Controls.Control{
  internal Func<Rect> ImageBounds;internal DesktopAnnotation Shape;
  internal void Set(DesktopAnnotation value){Shape=value;InvalidateVisual();}
- public override void Render(DrawingContext context){base.Render(context);var shape=Shape;if(shape==null||shape.Kind==AnnotationKind.None)return;var bounds=ImageBounds?.Invoke()??default;if(bounds.Width<=0||bounds.Height<=0)return;
+ public override void Render(DrawingContext context){base.Render(context);var shape=Shape;if(shape==null||shape.Kind==AnnotationKind.Clear)return;var bounds=ImageBounds?.Invoke()??default;if(bounds.Width<=0||bounds.Height<=0)return;
   // Scale factors from the annotation's own coordinate space to the displayed image, so marks
   // follow the image in every scaling mode.
   var sx=bounds.Width/shape.Width;var sy=bounds.Height/shape.Height;

@@ -249,6 +249,25 @@ internal sealed partial class ClipboardFilesManager : IDisposable
         }
     }
 
+    /// <summary>
+    /// Runs on the session's network thread. A malformed or unreadable packet is reported to the
+    /// user and dropped.
+    /// </summary>
+    private void Receive(Peer peer, byte[] bytes)
+    {
+        try { peer.Transfer.Receive(bytes); }
+        catch (Exception error) when (error is InvalidDataException or IOException)
+        {
+            if (!closed)
+                Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    notice("Не удалось получить файлы: " + error.Message));
+        }
+    }
+
+    /// <summary>Downloads the offer into the cache and returns its top-level paths.</summary>
+    private string[] Download(Peer peer, ClipboardFileOffer offer, CancellationToken cancellation)
+        => peer.Transfer.Materialize(offer, cancellation);
+
     private int ReadCore(IntPtr buffer, int capacity)
     {
         Peer peer;

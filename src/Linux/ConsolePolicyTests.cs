@@ -25,7 +25,7 @@ internal static class ConsolePolicyTests
             var tlv=new Reader(host.Challenge).Child(9);
             byte[] proof=Crypto.PasswordProof((permanent?persistent:pending).ToCharArray(),tlv.Bytes(1),tlv.Bytes(2));
             byte[] login=new Writer().Message(7,new Writer().Text(1,id).Bytes(2,proof).Text(4,"owned-console-lab")).ToArray();
-            check(host.ReceiveLogin(login,out long pid,out _,false)==HostValidation.Accepted&&host.PermanentAuthenticated==permanent,"Verified credential kind remains distinct before owner policy");
+            check(host.ReceiveLogin(login,out long pid,out _,false)==HostLoginResult.ConsentRequired&&host.PermanentAuthenticated==permanent,"Verified credential kind remains distinct before owner policy");
             // Owner approval must not change which credential kind was verified.
             check(host.Approve(pid,true)&&host.PermanentAuthenticated==permanent,"Owner approval cannot promote a temporary password to permanent access");
             host.Dispose();

@@ -150,15 +150,15 @@ internal sealed class HostBridgeServer : IDisposable {
         lock (gate) {
             // The closed check and the cap of four share the lock with Dispose's sweep. A request
             // is therefore either refused here or already in approvals when Dispose resolves them.
-            if (closed) return new AccessDecision(false, Refusal: "Local approval is unavailable");
-            if (approvals.Count >= 4) return new AccessDecision(false, Refusal: "Another connection is awaiting approval");
+            if (closed) return new AccessDecision(false, refusal: "Local approval is unavailable");
+            if (approvals.Count >= 4) return new AccessDecision(false, refusal: "Another connection is awaiting approval");
             approvals.Add(request.Id, request);
         }
         using CancellationTokenRegistration cancelled = cancellation.Register(() => request.Reply.TrySetResult(new AccessDecision(false)));
         // The owner has 55000 ms to answer. After that the request is refused with the same text
         // as a closed bridge. However it ends, finally drops it from approvals, so the next
         // snapshot no longer lists it.
-        try { return await Task.WhenAny(request.Reply.Task, Task.Delay(55000)) == request.Reply.Task ? await request.Reply.Task : new AccessDecision(false, Refusal: "Local approval is unavailable"); }
+        try { return await Task.WhenAny(request.Reply.Task, Task.Delay(55000)) == request.Reply.Task ? await request.Reply.Task : new AccessDecision(false, refusal: "Local approval is unavailable"); }
         finally { lock (gate) approvals.Remove(request.Id); }
     }
 

@@ -829,45 +829,23 @@ public sealed class MainWindow : Window
 
     async void Settings()
     {
-        ProxyOptions current = WindowsProxy.Options;
         Window window = new Window { WindowStartupLocation = WindowStartupLocation.CenterOwner };
         SecurityWindow.Protect(runtime, window);
         Ui.Window(window, "Настройки соединения", 560, 630);
-        // Index 0 stands for system settings, which also covers any stored mode other than manual
-        // or direct.
-        ComboBox mode = new ComboBox { ItemsSource = new[] { "Системные настройки", "Без прокси", "Указать прокси вручную" }, SelectedIndex = current.Mode == "manual" ? 2 : current.Mode == "direct" ? 1 : 0 };
-        ComboBox kind = new ComboBox { ItemsSource = new[] { "http", "https", "socks5" }, SelectedItem = current.Kind };
-        TextBox host = new TextBox { Text = current.Host, Watermark = "Адрес прокси" };
-        TextBox port = new TextBox { Text = current.Port.ToString(), Watermark = "Порт" };
-        TextBox user = new TextBox { Text = current.Username, Watermark = "Логин (если нужен)" };
-        TextBox secret = new TextBox { Text = current.Password, PasswordChar = '●', Watermark = "Пароль прокси" };
-        CheckBox https = new CheckBox { Content = "Использовать только защищённый порт 443", IsChecked = current.HttpsOnly };
+        LinuxConnectionEditor editor = new LinuxConnectionEditor(window, runtime);
         TextBlock error = Ui.Text("", 14);
         Button save = Ui.Button("Сохранить", () =>
         {
             try
             {
-                ProxyOptions options = new ProxyOptions
-                {
-                    Mode = mode.SelectedIndex == 2 ? "manual" : mode.SelectedIndex == 1 ? "direct" : "system",
-                    Kind = (string)kind.SelectedItem!,
-                    Host = host.Text ?? "",
-                    Port = int.Parse(port.Text!),
-                    Username = user.Text ?? "",
-                    Password = secret.Text ?? "",
-                    HttpsOnly = https.IsChecked == true
-                };
-                options.Validate();
-                WindowsProxy.SetOptions(options);
-                SaveSettings();
+                editor.Validate();
+                editor.Save();
                 window.Close();
                 status.Text = "Настройки сохранены. Новые подключения используют выбранный способ.";
             }
             catch (Exception exception) { error.Text = exception.Message; }
         }, true);
-        window.Content = Ui.Dialog(Ui.Stack(Ui.Text("Соединение", 24, true), mode,
-            Ui.Text("Автоматически используются настройки прокси вашей системы. Для сети с ограничениями можно выбрать защищённый порт 443.", 13),
-            kind, host, port, user, secret, https, error), save);
+        window.Content = Ui.Dialog(Ui.Stack(Ui.Text("Соединение", 24, true), editor.Body, error), save);
         await window.ShowDialog(this);
     }
 
@@ -1110,7 +1088,7 @@ public sealed class MainWindow : Window
         // The dismissal key is a hash of the date, title and text together. Any change to one of
         // them shows the news again, even after an earlier item was dismissed.
         announcement = string.IsNullOrEmpty(value.NewsTitle) && string.IsNullOrEmpty(value.NewsText) ? "" :
-            Convert.ToBase64String(Crypto.Sha256(AccountJson.Encode(value.NewsDate, value.NewsTitle, value.NewsText)));
+            Convert.ToBase64String(Crypto.Sha256(AccountJson.Encode(new object?[] { value.NewsDate, value.NewsTitle, value.NewsText })));
         DockPanel header = new DockPanel();
         Button closeNews = Ui.Button("×", () =>
         {

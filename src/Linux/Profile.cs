@@ -8,6 +8,38 @@ using SoldeLin.Compatibility;
 namespace SoldeLin.Linux;
 
 /// <summary>
+/// The profile folder of one user: owner-only, never reached through a link. An owner holds
+/// profile.lock exclusively; a GUI attached to the running service shares the folder without it.
+/// </summary>
+public sealed class Profile : IDisposable
+{
+    FileStream? owner;
+    public string Path { get; }
+    public Profile(string? path, bool attach)
+    {
+        Path = System.IO.Path.GetFullPath(path ?? Default);
+        RejectLink(Path);
+        Directory.CreateDirectory(Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        RejectLink(Path);
+        File.SetUnixFileMode(Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        // FileShare.None refuses a second owner, in this process or another.
+        if (!attach) { var lockPath = System.IO.Path.Combine(Path, "profile.lock"); RejectLink(lockPath);
+            owner = new FileStream(lockPath, new FileStreamOptions { Mode = FileMode.OpenOrCreate, Access = FileAccess.ReadWrite,
+                Share = FileShare.None, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }); }
+        ProtectedData.Configure(Path);
+    }
+    /// <summary>The installed owner's profile for that owner, else the per-user folder.</summary>
+    public static string Default => InstalledOwner.Current.IsCurrentUser ? InstalledOwner.Current.ProfilePath
+        : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "soldelin");
+    /// <summary>An existing link is refused; a missing path is left to the caller.</summary>
+    public static void RejectLink(string? path)
+    {
+        if (path != null && new FileInfo(path).LinkTarget != null) throw new IOException("Ссылки в профиле запрещены.");
+    }
+    public void Dispose() { owner?.Dispose(); owner = null; }
+}
+
+/// <summary>
 /// Settings file encrypted for the current user, capped at 64 KiB on disk and written by
 /// rename-over-replace.
 /// </summary>

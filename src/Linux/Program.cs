@@ -13,6 +13,63 @@ using SoldeLin.Compatibility;
 
 namespace SoldeLin.Linux;
 
+/// <summary>
+/// The start: with no argument the window; otherwise one of the service, self-test and laboratory
+/// modes, whose Run result is the exit code.
+/// </summary>
+public static class Program
+{
+    public static Profile Profile { get; private set; } = null!;
+    public static AppActivation? Activation { get; private set; }
+    public static bool RenderTest { get; private set; }
+    public static bool StartMinimized { get; private set; }
+    public static bool RestartAfterSetup { get; set; }
+    public static bool HostServiceMode { get; private set; }
+
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        try
+        {
+            switch (args.FirstOrDefault())
+            {
+                case "--selftest": return SelfTest.Run();
+                case "--integration-test": return IntegrationTest.Run();
+                case "--service": HostServiceMode = true; return HostProcess.Run(args.Contains("--laboratory"));
+                case "--bridge-test": return HostBridgeTest.Run();
+                case "--viewer-lab-test": return ViewerFunctionalLabTest.Run();
+                case "--account-lab-test": return AccountFunctionalLabTest.Run();
+                case "--identity-lab-test": return IdentityRegistrationLabTest.Run();
+                case "--native-policy-test": return NativePolicyTest.Run();
+                case null or "--minimized" or "--render-test": break;
+                default: Console.Error.WriteLine("SoldeLin: неизвестный параметр " + args[0]); return 2;
+            }
+            StartMinimized = args.Contains("--minimized");
+            RenderTest = args.Contains("--render-test");
+            // A running copy is brought to the front before this one takes the profile lock.
+            if (!RenderTest && AppActivation.TryActivate(System.IO.Path.GetFullPath(Profile.Default))) return 0;
+            Profile = new Profile(null, HostBridgeClient.Configured);
+            try
+            {
+                if (!RenderTest) Activation = new AppActivation(Profile.Path);
+                ClipboardFilesManager.PreparePlatform();
+                AppBuilder.Configure<App>().UsePlatformDetect().StartWithClassicDesktopLifetime(args);
+            }
+            finally { Activation?.Dispose(); Profile.Dispose(); }
+            // Avalonia cannot be set up twice, so a new process reads the installed service afresh.
+            if (RestartAfterSetup && Environment.ProcessPath is { } program)
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(program) { UseShellExecute = false });
+            return 0;
+        }
+        catch (Exception error) when (error is IOException or InvalidOperationException or DllNotFoundException
+            or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        {
+            Console.Error.WriteLine("SoldeLin: " + error.Message);
+            return 1;
+        }
+    }
+}
+
 internal sealed class GioProxy : IDisposable
 {
     const string Gio = "libgio-2.0.so.0", Glib = "libglib-2.0.so.0", Object = "libgobject-2.0.so.0";
@@ -192,7 +249,7 @@ public static class FeatureTests
             var proof = Crypto.PasswordProof(settings.Password.ToCharArray(), System.Text.Encoding.UTF8.GetBytes(challengeBody.Text(1)), System.Text.Encoding.UTF8.GetBytes(challengeBody.Text(2)));
             var login = new Wire.Writer().Message(7, new Wire.Writer().Text(1, "735601141").Bytes(2, proof).Text(4, "735601142").Text(5, "isolated-test")).ToArray();
             var pending = host.ReceiveLogin(login, out long requestId, out _, false);
-            check(pending == HostLoginResult.Pending && !host.CanCapture && !host.CanInput, "Permanent password cannot bypass pending owner authorization");
+            check(pending == HostLoginResult.ConsentRequired && !host.CanCapture && !host.CanInput, "Permanent password cannot bypass pending owner authorization");
             check(host.Approve(requestId, true) && host.CanCapture && host.CanInput, "Permanent-password session activates only after granted policy");
         }
 

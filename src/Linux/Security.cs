@@ -200,7 +200,7 @@ internal sealed class PeerPasswordChoice : IDisposable
                 }
                 remember = save.IsChecked == true; var value = password.Text.ToCharArray();
                 password.Text = ""; window.Close(value);
-            }, accented: true));
+            }, primary: true));
             content = Ui.Stack(Ui.Text("ID " + MainWindow.FormatId(id), 13), Ui.Text("Пароль удалённого компьютера", 13), password, checks, message);
         }
         else

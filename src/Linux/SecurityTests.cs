@@ -40,7 +40,7 @@ internal static class SecurityTests {
     foreach (var permanent in new[] { false, true })
       foreach (var approval in new[] { false, true }) {
         using var authorization = new HostAuthorization("735601198", "temporary153".ToCharArray(),
-          permanent ? "permanent153".ToCharArray() : Array.Empty<char>(), false, approvalRequired: approval);
+          permanent ? "permanent153".ToCharArray() : Array.Empty<char>(), false, ownerApproval: approval);
         // The hints are read from child field 9 of the challenge.
         var reader = new Reader(authorization.Challenge).Child(9);
         var hints = PeerAuthenticationHints.Read(reader);

@@ -120,7 +120,7 @@ public static class SelfTest
 				byte[] test = new byte[640 * 360 * 3 / 2];
 				Array.Fill(test, (byte)96, 0, 640 * 360);
 				Array.Fill(test, (byte)128, 640 * 360, 640 * 360 / 2);
-				using var encoder = new VideoCodec(true, 640, 360, 20, kind, quality: 65, bitRate: 1400);
+				using var encoder = new VideoCodec(true, 640, 360, 20, kind, quality: 65, budgetKbps: 1400);
 				using var decoder = new VideoCodec(false, 640, 360, 20, kind);
 				bool decoded = false;
 				// The decoder may need several inputs before it produces an image, so five inputs
