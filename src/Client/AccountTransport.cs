@@ -22,7 +22,7 @@ public sealed class AccountTransport {
   byte[] body=AccountJson.Encode(value);
   if(body.Length>65536)throw new InvalidDataException("Account request size");
   try{
-   if(DirectServices.Enabled&&route.Host=="soldelin.ru"&&!route.Laboratory&&route.Pin==null&&token==null&&(action=="device-time"||action=="device-plan")){return DirectHttpDownloads.PostDeviceSync(action,body);}
+   if(DirectServices.Enabled&&route.Host=="soldelin.example"&&!route.Laboratory&&route.Pin==null&&token==null&&(action=="device-time"||action=="device-plan")){return DirectHttpDownloads.PostDeviceSync(action,body);}
    // The timer closes the socket after 20 seconds overall. This bounds the whole exchange even
    // when each 15-second read or write stays within its own timeout.
    using(TcpClient socket=new TcpClient()){using(new Timer(delegate(object ignored){socket.Close();},null,20000,Timeout.Infinite)){Uri selectedProxy=null;socket.NoDelay=true;socket.SendTimeout=socket.ReceiveTimeout=15000;using(SslStream tls=new SslStream(ProxyConnection.Open(socket,route,5000,out selectedProxy),false,delegate(object sender,System.Security.Cryptography.X509Certificates.X509Certificate cert,System.Security.Cryptography.X509Certificates.X509Chain chain,SslPolicyErrors errors){return SchoolNetworkTrust.Validate(route,cert,chain,errors,selectedProxy);})){LinuxAsync.Authenticate(tls,route.Host,8000,SchoolNetworkTrust.CheckRevocation(route,selectedProxy),"Account TLS deadline");

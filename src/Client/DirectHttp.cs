@@ -196,7 +196,7 @@ public static class DirectHttpDownloads
     public static byte[] PostReport(byte[] body)
     {
         if (body == null || body.Length > 32 * 1024) throw new InvalidDataException("Report bounds");
-        return Request(new Uri("https://remote-service.example/client/session-report"), "POST", body, 1024,
+        return Request(new Uri("https://soldelin.example/client/session-report"), "POST", body, 1024,
             CancellationToken.None, null, 8000);
     }
     /// <summary>
@@ -208,7 +208,7 @@ public static class DirectHttpDownloads
         if (action != "device-time" && action != "device-plan" || body == null || body.Length > 16 * 1024)
             throw new InvalidDataException("Device synchronization bounds");
         var status = 0;
-        var reply = AccountJson.Decode(Request(new Uri("https://remote-service.example/sync/" + action), "POST", body,
+        var reply = AccountJson.Decode(Request(new Uri("https://soldelin.example/sync/" + action), "POST", body,
             64 * 1024, CancellationToken.None, null, 12000, value => status = value));
         // The callback assigns status inside Request, before the reply is decoded, so it is
         // already set here.

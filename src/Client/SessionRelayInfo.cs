@@ -4,16 +4,16 @@ namespace SoldeLin.Client;
 
 public static class SessionRelayInfo
 {
-    public const string SelsHost = "tsk-sels.service.example";
+    public const string SelsHost = "tsk-sels.soldelin.example";
 
     private static string KnownAddress(string address)
     {
         switch (address)
         {
             case "203.0.113.11": return SelsHost;
-            case "203.0.113.12": return "tsk-main.service.example";
-            case "203.0.113.13": return "msk1-relay.service.example";
-            case "203.0.113.14": return "msk2-svr-relay.service.example";
+            case "203.0.113.12": return "tsk-main.soldelin.example";
+            case "203.0.113.13": return "msk1-relay.soldelin.example";
+            case "203.0.113.14": return "msk2-svr-relay.soldelin.example";
             default: return null;
         }
     }
@@ -46,18 +46,18 @@ public static class SessionRelayInfo
         var knownHost = KnownAddress(host);
         if (knownHost != null) return knownHost;
         if (name.Equals("tomsk-2", StringComparison.OrdinalIgnoreCase) &&
-            host.Equals("service.example", StringComparison.OrdinalIgnoreCase)) return SelsHost;
+            host.Equals("soldelin.example", StringComparison.OrdinalIgnoreCase)) return SelsHost;
         switch (host.ToLowerInvariant())
         {
-            case "tsk-main.service.example": case "adm.customer.example":
-            case "203.0.113.12": return "tsk-main.service.example";
-            case "service.example":
+            case "tsk-main.soldelin.example": case "adm.customer.example":
+            case "203.0.113.12": return "tsk-main.soldelin.example";
+            case "soldelin.example":
                 // The bare domain is returned as is unless it came from the relay setting or the
                 // relay name is "tomsk".
                 if (!configuredTarget && !name.Equals("tomsk", StringComparison.OrdinalIgnoreCase))
                     return host;
-                return "tsk-main.service.example";
-            case "203.0.113.14": return "msk2-svr-relay.service.example";
+                return "tsk-main.soldelin.example";
+            case "203.0.113.14": return "msk2-svr-relay.soldelin.example";
             default: return host;
         }
     }

@@ -199,7 +199,7 @@ internal sealed class SessionReports : IDisposable
             LastResult = "ok";
             return;
         }
-        var request = (HttpWebRequest)WebRequest.Create("https://service.example/client/session-report");
+        var request = (HttpWebRequest)WebRequest.Create("https://soldelin.example/client/session-report");
         request.Method = "POST";
         request.ProtocolVersion = HttpVersion.Version10;
         request.ContentType = "application/json";

@@ -62,29 +62,29 @@ internal static class AccountFunctionalLabTest
 				// The digest is taken just before the prepare call, so an equal digest afterwards
 				// shows the prepare step changed no server state.
 				string digest = StateDigest(api, control);
-				account.Execute("number", new Dictionary<string, object?> { ["id"] = number, ["key"] = Key(first), ["prepare"] = true });
+				account.Execute("number", new Dictionary<string, object?> { ["number"] = number, ["device"] = Key(first), ["prepare"] = true });
 				Check(StateDigest(api, control) == digest, "preparing an owned ID assignment does not mutate account ownership");
-				account.Execute("number", new Dictionary<string, object?> { ["id"] = number, ["key"] = Key(first) });
+				account.Execute("number", new Dictionary<string, object?> { ["number"] = number, ["device"] = Key(first) });
 				Check(AccountJson.Rows(account.State, "devices").Any(row => PublicKey(row) == Key(first) && DeviceId(row) == number), "actual owned personal ID attaches to selected proven device");
 				string? confirmation = null;
 				// Only a 409 carrying confirmation_required is caught. Any other error fails the
 				// run. Success leaves confirmation null, and the next check fails.
-				try { account.Execute("number", new Dictionary<string, object?> { ["id"] = number, ["key"] = Key(second), ["prepare"] = true }); }
+				try { account.Execute("number", new Dictionary<string, object?> { ["number"] = number, ["device"] = Key(second), ["prepare"] = true }); }
 				catch (AccountException ex) when (ex.Status == 409 && AccountJson.Flag(ex.Reply, "confirmation_required")) { confirmation = AccountJson.Text(ex.Reply, "confirmation"); }
 				Check(!string.IsNullOrEmpty(confirmation), "moving an assigned personal ID requires explicit scoped confirmation");
 				digest = StateDigest(api, control);
-				account.Execute("number", new Dictionary<string, object?> { ["id"] = number, ["key"] = Key(second), ["prepare"] = true, ["confirmation"] = confirmation });
+				account.Execute("number", new Dictionary<string, object?> { ["number"] = number, ["device"] = Key(second), ["prepare"] = true, ["confirmation"] = confirmation });
 				Check(StateDigest(api, control) == digest, "confirmed transfer preparation remains read-only");
-				account.Execute("number", new Dictionary<string, object?> { ["id"] = number, ["key"] = Key(second), ["confirmation"] = confirmation });
+				account.Execute("number", new Dictionary<string, object?> { ["number"] = number, ["device"] = Key(second), ["confirmation"] = confirmation });
 				// The readback is checked on the numbers list, where the owning device is stored
 				// as its public key.
 				Check(AccountJson.Rows(account.State, "numbers").Any(row => AccountJson.Text(row, "id") == number && AccountJson.Text(row, "device") == Key(second)), "confirmed personal ID transfer readback matches the destination device");
 				bool deniedForeign = false;
 				// Only a 403 counts as refusal; success or any other status fails the run.
-				try { foreignAccount.Execute("number", new Dictionary<string, object?> { ["id"] = number, ["key"] = Key(foreign) }); }
+				try { foreignAccount.Execute("number", new Dictionary<string, object?> { ["number"] = number, ["device"] = Key(foreign) }); }
 				catch (AccountException ex) when (ex.Status == 403) { deniedForeign = true; }
 				Check(deniedForeign, "another account cannot assign the purchased ID");
-				account.Execute("release-number", new Dictionary<string, object?> { ["key"] = Key(second) });
+				account.Execute("release-number", new Dictionary<string, object?> { ["device"] = Key(second) });
 				// A released number keeps its row with an empty device, and the device no longer
 				// carries it.
 				Check(AccountJson.Rows(account.State, "numbers").Any(row => AccountJson.Text(row, "id") == number && AccountJson.Text(row, "device") == "") && !AccountJson.Rows(account.State, "devices").Any(row => PublicKey(row) == Key(second) && Id(row) == number), "detaching retains the purchased number and returns device to its automatic ID");
@@ -111,7 +111,7 @@ internal static class AccountFunctionalLabTest
 				challenged.Execute("two-factor-disable", new Dictionary<string, object?> { ["password"] = secret, ["code"] = recovery[1] });
 				// The codes are wiped from memory once both have been used.
 				Array.Clear(recovery);
-				Check(!AccountJson.Flag(api.Post("login", new Dictionary<string, object?> { ["login"] = email, ["password"] = secret }, null), "two_factor_required"), "account MFA can be disabled with password and unused recovery code");
+				Check(!AccountJson.Flag(api.Post("login", new Dictionary<string, object?> { ["username"] = email, ["password"] = secret }, null), "two_factor_required"), "account MFA can be disabled with password and unused recovery code");
 				bool checkoutUnavailable = false;
 				// Checkout must be refused with 401 or 503; an opened checkout or any other status
 				// fails the run.

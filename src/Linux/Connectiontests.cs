@@ -16,9 +16,9 @@ internal static class ConnectionTests
         try
         {
             string json="{\"direct_services\":true,\"server_issued_ids\":true,\"public_crl_mirror\":true,"+
-                "\"clusters\":[{\"host\":\"connect.example\",\"port\":443,\"laboratory\":false,\"independent\":false,"+
+                "\"clusters\":[{\"host\":\"soldelin.example\",\"port\":443,\"laboratory\":false,\"independent\":false,"+
                 "\"registration\":\"/connect/v1/id\",\"directory\":\"/connect/v1/id\","+
-                "\"root\":\""+Convert.ToBase64String(new byte[32])+"\",\"relays\":{\"main\":{\"host\":\"connect.example\",\"port\":443,\"path\":\"/connect/v1/relay\"}}}]}";
+                "\"root\":\""+Convert.ToBase64String(new byte[32])+"\",\"relays\":{\"main\":{\"host\":\"soldelin.example\",\"port\":443,\"path\":\"/connect/v1/relay\"}}}]}";
             var config=ConnectionConfig.Parse(Encoding.UTF8.GetBytes(json));
             var registration=config.Routes.Registration;
             // The asserted port, path and backup host do not appear in the JSON fixture, so these

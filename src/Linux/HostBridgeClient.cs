@@ -55,7 +55,7 @@ internal sealed class HostBridgeClient:IDisposable
                     else if(!closed&&runtime.Approve is not null)decision=await runtime.Approve(label,files);
                     // No decision means deny everything. Once closed, no reply is sent.
                     if(closed)return;decision??=new AccessDecision(false,false,false,false,false,false,null,false,null);
-                    Call("approve",new{id,decision.View,decision.Control,decision.Audio,decision.Clipboard,decision.Recording,decision.Files,decision.WriteFiles});
+                    Call("approve",new{id,view=decision.View,control=decision.Control,audio=decision.Audio,clipboard=decision.Clipboard,recording=decision.Recording,files=decision.Files,writeFiles=decision.WriteFiles});
                 }catch(Exception ex) when(ex is IOException or InvalidDataException or InvalidOperationException or SocketException or OperationCanceledException){return;}
                 finally{lock(gate)prompted.Remove(id);cancellation.Dispose();}
             });
@@ -118,7 +118,7 @@ internal sealed class HostBridgeClient:IDisposable
         /// Invalid UTF-8 throws rather than being replaced. Disallowed or oversized text is dropped
         /// silently.
         /// </summary>
-        public void SendClipboard(byte[] bytes){if(!ClipboardEnabled||bytes is null||bytes.Length>1048576)return;bridge.Call("peer-clipboard",new{id,data=new System.Text.UTF8Encoding(false,true).GetString(bytes)});}
+        public void SendClipboard(byte[] bytes){if(!ClipboardEnabled||bytes is null||bytes.Length>1048576)return;bridge.Call("peer-clipboard",new{id,text=new System.Text.UTF8Encoding(false,true).GetString(bytes)});}
         public void SendChat(string text){if(!Active)throw new IOException("Соединение завершено.");bridge.Call("chat",new{id,text});}
         /// <summary>
         /// Idempotent: Ended fires once per peer.

@@ -12,9 +12,9 @@ internal static class HostBridgeStartupTests {
         string registration = new string('0', 64);
         string login = Convert.ToBase64String(new byte[32]);
         Dictionary<string, object> dual = new() {
-            ["qa"] = new { Server = "127.0.0.1", Port = 1, Path = "/relay", Fingerprint = registration }
+            ["qa"] = new { host = "127.0.0.1", port = 1, path = "/relay", pin = registration }
         };
-        byte[] file = JsonSerializer.SerializeToUtf8Bytes(new { Routes = new[] { new { Laboratory = true, SchoolNetworkTrust = true, DefaultServer = "127.0.0.1", DefaultPort = 1, RegistrationFingerprint = registration, LoginFingerprint = login, RelayPath = "/register", DirectoryPath = "/directory", SecondaryRelays = dual } } });
+        byte[] file = JsonSerializer.SerializeToUtf8Bytes(new { clusters = new[] { new { laboratory = true, host = "127.0.0.1", port = 1, pin = registration, root = login, registration = "/register", directory = "/directory", relays = dual } } });
         using Runtime runtime = new(profile, ConnectionConfig.Parse(file), false);
         HostBridgeServer bridge = new(runtime, profile);
         bool failed = false;
@@ -187,9 +187,9 @@ internal sealed class HostBridgeServer : IDisposable {
                 var data = envelope.GetProperty("data");
                 try {
                     var response = Execute(action, data);
-                    HostIpc.Send(stream, new { ok = true, data = response });
+                    HostIpc.Send(stream, new { ok = true, result = response });
                 } catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or FormatException or InvalidOperationException or JsonException or System.Security.Cryptography.CryptographicException or KeyNotFoundException) {
-                    HostIpc.Send(stream, new { ok = false, message = exception.Message });
+                    HostIpc.Send(stream, new { ok = false, error = exception.Message });
                 }
             }
         } catch (Exception exception) when (exception is IOException or InvalidDataException or SocketException or JsonException or ObjectDisposedException) {}
@@ -200,11 +200,11 @@ internal sealed class HostBridgeServer : IDisposable {
         lock (gate) {
             polled = Environment.TickCount64;
             var peerSnapshot = peers.Where(pair => pair.Key.Active).Select(pair =>
-                new { id = pair.Value, clipboard = pair.Key.ClipboardEnabled, fileClipboard = pair.Key is IFileClipboardPeer sharing && sharing.FileClipboardEnabled,
+                new { id = pair.Value, clipboard = pair.Key.ClipboardEnabled, clipboardFiles = pair.Key is IFileClipboardPeer sharing && sharing.FileClipboardEnabled,
                     annotation = pair.Key is IAnnotationPeer state ? Convert.ToBase64String(state.AnnotationState.Encode()) : "" }).ToArray();
-            return new { code = runtime.Identity.Id, password = runtime.Password, registrationHealthy = runtime.RegistrationHealthy, hasPermanentPassword = runtime.HasPermanentPassword,
-                remoteAuthenticator = runtime.RemoteAuthenticatorEnabled, policy = runtime.AccessPolicy, status, incoming,
-                networkRequest = SchoolNetworkTrust.Pending,
+            return new { id = runtime.Identity.Id, password = runtime.Password, healthy = runtime.RegistrationHealthy, permanent = runtime.HasPermanentPassword,
+                authenticator = runtime.RemoteAuthenticatorEnabled, policy = runtime.AccessPolicy, status, incoming,
+                networkPending = SchoolNetworkTrust.Pending,
                 pending = approvals.Values.Select(v => new { id = v.Id, label = v.Label, files = v.Files }).ToArray(),
                 peers = peerSnapshot, messages = messages.ToArray(), clipboardSequence,
                 clipboard = clipboard is null ? null : new { compressed = clipboard.Compressed, data = Convert.ToBase64String(clipboard.Data) } };
@@ -212,7 +212,7 @@ internal sealed class HostBridgeServer : IDisposable {
     }
 
     private IIncomingPeer FindPeer(JsonElement data) {
-        string id = HostIpc.Text(data, "session", 32);
+        string id = HostIpc.Text(data, "id", 32);
         // Only active peers match. An ended session's id yields an error instead of a stale peer.
         lock (gate) foreach (KeyValuePair<IIncomingPeer, string> pair in peers) if (pair.Value == id && pair.Key.Active) return pair.Key;
         throw new IOException("Соединение завершено.");
@@ -229,7 +229,7 @@ internal sealed class HostBridgeServer : IDisposable {
                     // The event is reset only once the queue is empty, so leftover items come back
                     // on the next pull without waiting.
                     if (fileClipboard.Count == 0) fileClipboardReady.Reset();
-                    return new { messages };
+                    return new { packets = messages };
                 }
             case "peer-file-clipboard":
                 if (!runtime.OwnerDesktopAvailable || runtime.FileClipboardUiAvailable?.Invoke() != true) throw new IOException("Буфер файлов недоступен.");
@@ -242,9 +242,9 @@ internal sealed class HostBridgeServer : IDisposable {
                 return new { };
             case "snapshot": return Snapshot();
             case "security-lease": runtime.SecurityLease(HostIpc.Text(data, "id", 32), HostIpc.Flag(data, "active")); return new { };
-            case "password": runtime.SetAccess(HostIpc.Text(data, "value", 128), HostIpc.Flag(data, "automatic")); return new { };
-            case "password-only": runtime.SetPermanentPassword(HostIpc.Text(data, "value", 128)); return new { };
-            case "auth-enable": return new { recoveryCodes = runtime.EnableAuthenticator(HostIpc.Text(data, "secret", 32), HostIpc.Text(data, "code", 6)) };
+            case "password": runtime.SetAccess(HostIpc.Text(data, "password", 128), HostIpc.Flag(data, "automatic")); return new { };
+            case "password-only": runtime.SetPermanentPassword(HostIpc.Text(data, "password", 128)); return new { };
+            case "auth-enable": return new { recovery = runtime.EnableAuthenticator(HostIpc.Text(data, "secret", 32), HostIpc.Text(data, "code", 6)) };
             case "auth-disable": return new { disabled = runtime.DisableAuthenticator(HostIpc.Text(data, "code", 32)) };
             case "regenerate": return new { changed = runtime.RegeneratePassword(data.TryGetProperty("length", out var length) ? length.GetInt32() : 0) };
             case "revoke-control": runtime.RevokeControl(); return new { };

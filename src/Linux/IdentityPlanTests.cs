@@ -23,8 +23,8 @@ internal static class IdentityPlanTests
         {
             var bytes = AccountJson.Encode(new
             {
-                type = "soldelin-id-change-v1", old,
-                current = target, key = fingerprint, expires
+                purpose = "soldelin-id-change-v1", old,
+                @new = target, fingerprint, expires
             });
             return new Dictionary<string, object>
             {
@@ -86,8 +86,8 @@ internal static class IdentityPlanTests
                     ["signed"] = Convert.ToBase64String(Crypto.Sign(
                         AccountJson.Encode(new
                         {
-                            type = "soldelin-server-time-v1",
-                            nonce, now
+                            purpose = "soldelin-server-time-v1",
+                            nonce, at = now
                         }), seed))
                 };
             }

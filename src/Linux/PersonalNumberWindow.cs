@@ -188,15 +188,15 @@ internal sealed class PersonalNumberWindow:Window{
             if(owned){
                 string? confirmation=null;
                 // First call; a 409 flagged confirmation_required carries a token. If the user
-                // agrees, the second call sends it; otherwise confirm stays null.
-                try{await Task.Run(()=>account.Execute("number",new{number=id,key,list=true}));}
+                // agrees, the second call sends it; otherwise confirmation stays null.
+                try{await Task.Run(()=>account.Execute("number",new{number=id,device=key,prepare=true}));}
                 catch(AccountException confirm)when(confirm.Status==409&&AccountJson.Flag(confirm.Reply,"confirmation_required")){
                     var token=AccountJson.Text(confirm.Reply,"confirmation","");
                     if(!await ConfirmTransfer(confirm.Message))return;
                     confirmation=token;
                 }
                 var approved=confirmation;
-                await Task.Run(()=>account.Execute("number",new{number=id,key,confirm=approved}));
+                await Task.Run(()=>account.Execute("number",new{number=id,device=key,confirmation=approved}));
                 // The identity plan is refreshed only when the target device is this one, matched
                 // by lowercase hex of its public key.
                 if(key==Convert.ToHexString(runtime.Identity.PublicKey).ToLowerInvariant()){

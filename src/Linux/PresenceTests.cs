@@ -44,7 +44,7 @@ internal static class PresenceTests
         server.Wait(5000);
         check(asked.SequenceEqual(ids) && states.Select((online, i) => online == (i % 2 == 0)).All(x => x), "Presence bitmap read most significant bit first across bytes");
         string json = "{\"clusters\":[{\"host\":\"127.0.0.1\",\"port\":21116,\"laboratory\":true,\"registration\":\"/id\",\"directory\":\"/id\",\"presence\":\"/presence\",\"root\":\""
-            + Convert.ToBase64String(new byte[32]) + "\",\"relays\":{\"lab\":{\"host\":\"127.0.0.1\",\"port\":21117}}}]}";
+            + Convert.ToBase64String(new byte[32]) + "\",\"relays\":{\"lab\":{\"host\":\"127.0.0.1\",\"port\":21117,\"path\":\"/relay\"}}}]}";
         var config = ConnectionConfig.Parse(Encoding.UTF8.GetBytes(json));
         check(config.PresenceEndpoints.Count == 1 && config.PresenceEndpoints[0].Route.Path == "/presence", "Presence endpoint read from the cluster");
         var endpoints = new[] { new PresenceEndpoint { Route = config.PresenceEndpoints[0].Route }, new PresenceEndpoint { Route = config.PresenceEndpoints[0].Route } };

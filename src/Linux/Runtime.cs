@@ -312,7 +312,7 @@ public sealed class Runtime : IDisposable
 
     internal void SetFileClipboardUi(bool ready)
     {
-        if (hosted is not null) { hosted.Call("ui-capabilities", new { ready }); return; }
+        if (hosted is not null) { hosted.Call("ui-capabilities", new { clipboardFiles = ready }); return; }
         FileClipboardUiAvailable = () => ready;
     }
 
@@ -1033,7 +1033,7 @@ public sealed class Runtime : IDisposable
                 }, TaskScheduler.Default);
             }
             Send("usage-pending", new { token });
-            viewer.Connected += () => Send("usage-open", new { token, target, correlation = viewer.UsageSessionId, direct = viewer.IsDirect,
+            viewer.Connected += () => Send("usage-open", new { token, peer = target, correlation = viewer.UsageSessionId, direct = viewer.IsDirect,
                 relay = viewer.RelayName ?? "", gateway = viewer.RelayAddress ?? "" });
             viewer.Ended += _ => Send("usage-close", new { token });
             return viewer;

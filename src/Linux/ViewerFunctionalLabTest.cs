@@ -69,8 +69,8 @@ static class ViewerFunctionalLabTest{
     Thread.Sleep(50);
    }
    if(session==null||!outgoingClipboard)throw new IOException("Linux viewer chat did not reach the host bridge");
-   HostIpc.Call(owner.ProfilePath,"chat",new{Session=session,Text=marker+"-reply"});
-   HostIpc.Call(owner.ProfilePath,"clipboard",new{Mode="text",Text=marker+"-clipboard-reply"});
+   HostIpc.Call(owner.ProfilePath,"chat",new{id=session,text=marker+"-reply"});
+   HostIpc.Call(owner.ProfilePath,"clipboard",new{text=marker+"-clipboard-reply"});
    // Each reply gets its own 3 s wait.
    if(!chat.WaitOne(3000)||!clipboard.WaitOne(3000))throw new IOException("Linux viewer chat/clipboard reply missing");
    // Keep the exact received H.264 decoder stream alive past its copied

@@ -1,0 +1,64 @@
+using SoldeLin.Compatibility;
+using SoldeLin.Linux;
+using Xunit;
+
+// The program keeps process-wide state (the ProtectedData folder, proxy options), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SoldeLin.Tests;
+
+public class StartTests
+{
+    static void Check(bool passed, string label) => Assert.True(passed, label);
+
+    [Fact]
+    public void MainRefusesUnknownArgumentsAndLabModesOutsideTheLaboratory()
+    {
+        Assert.Equal(2, Program.Main(new[] { "--no-such-mode" }));
+        Environment.SetEnvironmentVariable("SOLDELIN_LAB", null);
+        Assert.Equal(1, Program.Main(new[] { "--identity-lab-test" }));
+    }
+
+    [Fact]
+    public void ProfileRefusesASecondOwnerButAdmitsAnAttachedWindow()
+    {
+        var path = Path.Combine(Path.GetTempPath(), "soldelin-profile-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using (var owner = new Profile(path, false))
+            {
+                Assert.Throws<IOException>(() => new Profile(path, false));
+                using (new Profile(path, true)) { }
+                Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(owner.Path));
+            }
+            using (new Profile(path, false)) { }
+            var link = path + "-link";
+            Directory.CreateSymbolicLink(link, path);
+            Assert.Throws<IOException>(() => new Profile(link, false));
+            Directory.Delete(link);
+        }
+        finally { Directory.Delete(path, true); }
+    }
+
+    [Fact]
+    public void AnnotationsRoundTripAndRejectBadGeometry()
+    {
+        int x = DesktopAnnotation.Normalize(200, 1280), y = DesktopAnnotation.Normalize(900, 800);
+        var mark = DesktopAnnotation.Parse(new DesktopAnnotation(AnnotationKind.Point, 1, 1280, 800, x, y, x, y).Encode());
+        Assert.Equal((AnnotationKind.Point, 1, 1280, 800, x, y), (mark.Kind, mark.Monitor, mark.Width, mark.Height, mark.X2, mark.Y2));
+        Assert.Equal(200, DesktopAnnotation.Pixel(mark.X1, 1280), 0);
+        Assert.Equal(800, DesktopAnnotation.Pixel(mark.Y1, 800), 0);
+        Assert.Equal(AnnotationKind.Clear, DesktopAnnotation.Parse(new DesktopAnnotation(AnnotationKind.Clear, 0, 0, 0, 0, 0, 0, 0).Encode()).Kind);
+        Assert.Throws<InvalidDataException>(() => new DesktopAnnotation(AnnotationKind.Rectangle, 0, 1280, 800, 10, 10, 10, 20));
+        Assert.Throws<InvalidDataException>(() => new DesktopAnnotation(AnnotationKind.Point, 0, 0, 800, 10, 10, 10, 10));
+        Assert.Throws<InvalidDataException>(() => DesktopAnnotation.Parse(new Wire.Writer().Number(1, 3).Number(2, 0).Number(3, 1).Number(4, 1).Number(5, 0).Number(6, 0).Number(7, 0).Number(8, 0).ToArray()));
+        var duplicated = new Wire.Writer().Number(1, 2).Number(1, 2).Number(2, 0).Number(3, 1).Number(4, 1).Number(5, 0).Number(6, 0).Number(7, 0).Number(8, 0).ToArray();
+        Assert.Throws<InvalidDataException>(() => DesktopAnnotation.Parse(duplicated));
+    }
+
+    [Fact]
+    public void PresencePollsEveryClusterAndReadsTheBitmap() => PresenceTests.Run(Check);
+
+    [Fact]
+    public void ProxyTunnelsAndSettingsFollowTheRules() => ProxyTests.Run(Check);
+}
