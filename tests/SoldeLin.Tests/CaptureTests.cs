@@ -24,7 +24,7 @@ public class CaptureTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "stubs/capture-broker/capture-broker.c"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var output = Path.Combine(Path.GetTempPath(), "soldelin-capture-broker-" + Environment.ProcessId);
+        var output = Path.Combine(AppContext.BaseDirectory, "capture-broker");
         using var cc = Process.Start("cc", ["-O2", "-I", Path.Combine(root, "native/soldelin-capture"), "-o", output,
             Path.Combine(root, "stubs/capture-broker/capture-broker.c"), "-lX11", "-lXtst"]);
         cc.WaitForExit();
