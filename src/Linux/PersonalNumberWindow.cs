@@ -162,6 +162,8 @@ internal sealed class PersonalNumberWindow:Window{
         };
     }
 
+    // The body the account adapter's "number" action reads.
+    internal static object Transfer(string number,string device,bool prepare,string? confirmation)=>new{number,device,prepare,confirmation};
     async Task Submit(){
         if(busy||closed)return;
         if(order>0){
@@ -189,14 +191,14 @@ internal sealed class PersonalNumberWindow:Window{
                 string? confirmation=null;
                 // First call; a 409 flagged confirmation_required carries a token. If the user
                 // agrees, the second call sends it; otherwise confirmation stays null.
-                try{await Task.Run(()=>account.Execute("number",new{number=id,device=key,prepare=true}));}
+                try{await Task.Run(()=>account.Execute("number",Transfer(id,key,true,null)));}
                 catch(AccountException confirm)when(confirm.Status==409&&AccountJson.Flag(confirm.Reply,"confirmation_required")){
                     var token=AccountJson.Text(confirm.Reply,"confirmation","");
                     if(!await ConfirmTransfer(confirm.Message))return;
                     confirmation=token;
                 }
                 var approved=confirmation;
-                await Task.Run(()=>account.Execute("number",new{number=id,device=key,confirmation=approved}));
+                await Task.Run(()=>account.Execute("number",Transfer(id,key,false,approved)));
                 // The identity plan is refreshed only when the target device is this one, matched
                 // by lowercase hex of its public key.
                 if(key==Convert.ToHexString(runtime.Identity.PublicKey).ToLowerInvariant()){

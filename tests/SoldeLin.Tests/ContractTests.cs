@@ -23,7 +23,7 @@ public class ContractTests
     {
         public readonly List<string> Got = new();
         public bool Active => true; public bool ClipboardEnabled => true; public bool FileClipboardEnabled => true;
-        public event Action<ClipboardPacket>? Clipboard; public event Action<string>? Chat; public event Action<string>? Ended;
+        public event Action<ClipboardPacket>? Clipboard { add { } remove { } } public event Action<string>? Chat { add { } remove { } } public event Action<string>? Ended { add { } remove { } }
         public event Action<byte[]>? FileClipboard;
         public void Raise(byte[] bytes) => FileClipboard!(bytes);
         public void SendClipboard(byte[] bytes) { lock (Got) Got.Add("clipboard " + Encoding.UTF8.GetString(bytes)); }
@@ -36,7 +36,7 @@ public class ContractTests
         "\",\"root\":\"" + Convert.ToBase64String(new byte[32]) + "\",\"registration\":\"/id\",\"directory\":\"/id\",\"relays\":{\"lab\":{\"host\":\"127.0.0.1\",\"port\":1,\"path\":\"/relay\",\"pin\":\"" + new string('0', 64) + "\"}}}]}");
 
     [Fact]
-    public void AttachedWindowAndServiceAgree()
+    public async Task AttachedWindowAndServiceAgree()
     {
         string dir = Temp(), request = "http://proxy.example:3128/|" + new string('a', 64);
         try
@@ -57,7 +57,7 @@ public class ContractTests
             // The window's runtime attaches as it does to an installed service.
             var bridge = new HostBridgeClient(gui, dir);
             typeof(Runtime).GetField("hosted", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(gui, bridge);
-            Check(approval.Wait(5000) && approval.Result.View && approval.Result.Control, "owner approval from the window reaches the service");
+            Check(await Task.WhenAny(approval, Task.Delay(5000)) == approval && approval.Result.View && approval.Result.Control, "owner approval from the window reaches the service");
             Check(gui.Identity.Id == service.Identity.Id && gui.Password == service.Password && gui.RegistrationHealthy && gui.PendingNetworkTrust == request, "snapshot fields");
             gui.SetPermanentPassword("abcdefg1");
             Check(service.HasPermanentPassword && gui.HasPermanentPassword, "permanent password");
