@@ -53,7 +53,12 @@ static int walk(const char *path, int allow_missing, struct stat *st)
         if (!strcmp(name, "..") || !S_ISDIR(st->st_mode)) goto refuse;
         int next = openat(fd, name, O_PATH | O_NOFOLLOW | O_CLOEXEC);
         if (next < 0) {
-            if (errno == ENOENT && allow_missing) { close(fd); return -2; }
+            if (errno == ENOENT && allow_missing) {
+                while ((name = strtok_r(NULL, "/", &save)))
+                    if (!strcmp(name, "..")) goto refuse;
+                close(fd);
+                return -2;
+            }
             goto refuse;
         }
         close(fd);
