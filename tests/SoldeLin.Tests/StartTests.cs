@@ -9,8 +9,6 @@ namespace SoldeLin.Tests;
 
 public class StartTests
 {
-    static void Check(bool passed, string label) => Assert.True(passed, label);
-
     [Fact]
     public void MainRefusesUnknownArgumentsAndLabModesOutsideTheLaboratory()
     {
@@ -56,9 +54,13 @@ public class StartTests
         Assert.Throws<InvalidDataException>(() => DesktopAnnotation.Parse(duplicated));
     }
 
+    // The built-in self-test: crypto, wire, profile, proxy, presence, connections, media, files and
+    // the X11 capture (SOLDELIN_LAB=1 with a display).
     [Fact]
-    public void PresencePollsEveryClusterAndReadsTheBitmap() => PresenceTests.Run(Check);
-
-    [Fact]
-    public void ProxyTunnelsAndSettingsFollowTheRules() => ProxyTests.Run(Check);
+    public void SelfTestPasses()
+    {
+        Environment.SetEnvironmentVariable("SOLDELIN_LAB", Environment.GetEnvironmentVariable("DISPLAY") is { Length: > 0 } ? "1" : null);
+        try { Assert.Equal(0, Program.Main(new[] { "--selftest" })); }
+        finally { Environment.SetEnvironmentVariable("SOLDELIN_LAB", null); }
+    }
 }
