@@ -497,15 +497,24 @@ public sealed class MainWindow : Window
                 setup.IsEnabled = false;
                 try
                 {
+                    // The service the helper starts must own this profile: the lock is let go
+                    // while the helper runs and taken back if setup fails.
+                    Program.Profile.Dispose();
+                    int result;
+                    try { result = await Task.Run(() => SystemSetup.Run(true)); }
+                    catch { Program.Profile.Lock(); throw; }
                     // A result of 0 sets RestartAfterSetup before Close, which makes TrayClosing
                     // allow a real close instead of hiding to the tray.
-                    int result = await Task.Run(() => SystemSetup.Run(true));
                     if (result == 0)
                     {
                         Program.RestartAfterSetup = true;
                         Close();
                     }
-                    else setupStatus.Text = "Настройка отменена. Вы можете продолжать исходящие подключения.";
+                    else
+                    {
+                        Program.Profile.Lock();
+                        setupStatus.Text = "Настройка отменена. Вы можете продолжать исходящие подключения.";
+                    }
                 }
                 catch (Exception setupException) { setupStatus.Text = setupException.Message; }
                 finally { setup.IsEnabled = true; }

@@ -22,11 +22,15 @@ public sealed class Profile : IDisposable
         Directory.CreateDirectory(Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         RejectLink(Path);
         File.SetUnixFileMode(Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        // FileShare.None refuses a second owner, in this process or another.
-        if (!attach) { var lockPath = System.IO.Path.Combine(Path, "profile.lock"); RejectLink(lockPath);
-            owner = new FileStream(lockPath, new FileStreamOptions { Mode = FileMode.OpenOrCreate, Access = FileAccess.ReadWrite,
-                Share = FileShare.None, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite }); }
+        if (!attach) Lock();
         ProtectedData.Configure(Path);
+    }
+    /// <summary>Takes (again) the owner lock; FileShare.None refuses a second owner, in this process or another.</summary>
+    internal void Lock()
+    {
+        var lockPath = System.IO.Path.Combine(Path, "profile.lock"); RejectLink(lockPath);
+        owner = new FileStream(lockPath, new FileStreamOptions { Mode = FileMode.OpenOrCreate, Access = FileAccess.ReadWrite,
+            Share = FileShare.None, UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite });
     }
     /// <summary>The installed owner's profile for that owner, else the per-user folder.</summary>
     public static string Default => InstalledOwner.Current.IsCurrentUser ? InstalledOwner.Current.ProfilePath
