@@ -5,26 +5,13 @@
 #include <string.h>
 #include <wels/codec_api.h>
 
-#define API __attribute__((visibility("default")))
-#define E_FAIL ((int)0x80004005)
-#define E_INVALIDARG ((int)0x80070057)
-#define E_OUTOFMEMORY ((int)0x8007000E)
+#include "codec_queue.h"
 
-typedef struct item { struct item *next; int32_t len, flags; int64_t pts; uint8_t data[]; } item;
 typedef struct {
   int encode, w, h, fps, quality, budget;
   ISVCEncoder *enc; ISVCDecoder *dec; SEncParamExt prm;
-  uint8_t *i420; item *head, *tail;
+  uint8_t *i420; queue out;
 } codec;
-
-static item *add(codec *c, size_t len, int64_t pts, int flags) {
-  item *it = malloc(sizeof(item) + len);
-  if (!it) return NULL;
-  it->next = NULL; it->len = (int32_t)len; it->pts = pts; it->flags = flags;
-  if (c->tail) c->tail->next = it; else c->head = it;
-  c->tail = it;
-  return it;
-}
 
 /* QP range and (without a budget) the target bit rate follow quality 1..100. */
 static void apply_quality(codec *c) {
@@ -42,7 +29,7 @@ static void apply_quality(codec *c) {
 static void destroy(codec *c) {
   if (c->enc) { (*c->enc)->Uninitialize(c->enc); WelsDestroySVCEncoder(c->enc); }
   if (c->dec) { (*c->dec)->Uninitialize(c->dec); WelsDestroyDecoder(c->dec); }
-  while (c->head) { item *n = c->head->next; free(c->head); c->head = n; }
+  queue_clear(&c->out);
   free(c->i420); free(c);
 }
 
@@ -50,15 +37,10 @@ static int take_frame(codec *c, uint8_t **pl, SBufferInfo *bi, int64_t pts, int 
   if (bi->iBufferStatus != 1) return 0;
   if (bi->UsrData.sSystemBuffer.iWidth != c->w || bi->UsrData.sSystemBuffer.iHeight != c->h) return E_FAIL;
   size_t ys = (size_t)c->w * c->h;
-  item *f = add(c, ys * 3 / 2, pts, key);
+  item *f = queue_add(&c->out, ys * 3 / 2, pts, key);
   if (!f) return E_OUTOFMEMORY;
   int ystr = bi->UsrData.sSystemBuffer.iStride[0], cstr = bi->UsrData.sSystemBuffer.iStride[1];
-  for (int r = 0; r < c->h; r++) memcpy(f->data + (size_t)r * c->w, pl[0] + (size_t)r * ystr, c->w);
-  for (int r = 0; r < c->h / 2; r++) {
-    const uint8_t *u = pl[1] + (size_t)r * cstr, *v = pl[2] + (size_t)r * cstr;
-    uint8_t *d = f->data + ys + (size_t)r * c->w;
-    for (int x = 0; x < c->w / 2; x++) { d[2 * x] = u[x]; d[2 * x + 1] = v[x]; }
-  }
+  nv12_from_i420(f->data, c->w, c->h, pl[0], ystr, pl[1], cstr, pl[2], cstr);
   return 0;
 }
 
@@ -126,7 +108,7 @@ API int RuVideoInput(void *p, const uint8_t *data, int32_t len, int64_t pts) {
   SFrameBSInfo bs; memset(&bs, 0, sizeof bs);
   if ((*c->enc)->EncodeFrame(c->enc, &pic, &bs)) return E_FAIL;
   if (bs.eFrameType == videoFrameTypeSkip || bs.iFrameSizeInBytes <= 0) return 0;
-  item *it = add(c, (size_t)bs.iFrameSizeInBytes, pts, bs.eFrameType == videoFrameTypeIDR);
+  item *it = queue_add(&c->out, (size_t)bs.iFrameSizeInBytes, pts, bs.eFrameType == videoFrameTypeIDR);
   if (!it) return E_OUTOFMEMORY;
   size_t at = 0;
   for (int l = 0; l < bs.iLayerNum; l++) {
@@ -140,17 +122,8 @@ API int RuVideoInput(void *p, const uint8_t *data, int32_t len, int64_t pts) {
 
 API int RuVideoOutput(void *p, uint8_t *buf, int32_t capacity, int32_t *len, int64_t *pts, int32_t *flags) {
   codec *c = p;
-  *len = 0; *pts = 0; *flags = 0;
-  if (!c) return E_INVALIDARG;
-  item *it = c->head;
-  if (!it) return 1;
-  if (it->len > capacity) return E_FAIL;
-  memcpy(buf, it->data, it->len);
-  *len = it->len; *pts = it->pts; *flags = it->flags;
-  c->head = it->next;
-  if (!c->head) c->tail = NULL;
-  free(it);
-  return 0;
+  if (!c) { *len = 0; *pts = 0; *flags = 0; return E_INVALIDARG; }
+  return queue_pop(&c->out, buf, capacity, len, pts, flags);
 }
 
 /* The encoder holds no frames (no B-frames); the decoder may still hold one. */

@@ -9,25 +9,18 @@
 #include <vpx/vp8cx.h>
 #include <vpx/vp8dx.h>
 
-#define API __attribute__((visibility("default")))
-#define E_FAIL ((int)0x80004005)
-#define E_INVALIDARG ((int)0x80070057)
-#define E_OUTOFMEMORY ((int)0x8007000E)
+#include "codec_queue.h"
 
-typedef struct item { struct item *next; int32_t len, flags; int64_t pts; uint8_t data[]; } item;
 typedef struct {
   int vp9, encode, w, h, fps, quality, budget;
   vpx_codec_ctx_t ctx; vpx_codec_enc_cfg_t cfg;
-  item *head, *tail; int64_t last_pts, next_pts;
+  queue out; int64_t last_pts, next_pts;
 } codec;
 
 static int push(codec *c, const void *data, size_t len, int64_t pts, int flags) {
-  item *it = malloc(sizeof(item) + len);
+  item *it = queue_add(&c->out, len, pts, flags);
   if (!it) return E_OUTOFMEMORY;
-  it->next = NULL; it->len = (int32_t)len; it->pts = pts; it->flags = flags;
   memcpy(it->data, data, len);
-  if (c->tail) c->tail->next = it; else c->head = it;
-  c->tail = it;
   return 0;
 }
 
@@ -55,19 +48,9 @@ static int collect_frames(codec *c, int flags) {
   vpx_codec_iter_t it = NULL; vpx_image_t *img;
   while ((img = vpx_codec_get_frame(&c->ctx, &it))) {
     if ((int)img->d_w != c->w || (int)img->d_h != c->h || img->fmt != VPX_IMG_FMT_I420) return E_FAIL;
-    size_t ys = (size_t)c->w * c->h;
-    item *f = malloc(sizeof(item) + ys * 3 / 2);
+    item *f = queue_add(&c->out, (size_t)c->w * c->h * 3 / 2, c->last_pts, flags);
     if (!f) return E_OUTOFMEMORY;
-    uint8_t *y = f->data, *uv = f->data + ys;
-    for (int r = 0; r < c->h; r++) memcpy(y + (size_t)r * c->w, img->planes[0] + (size_t)r * img->stride[0], c->w);
-    for (int r = 0; r < c->h / 2; r++) {
-      const uint8_t *u = img->planes[1] + (size_t)r * img->stride[1], *v = img->planes[2] + (size_t)r * img->stride[2];
-      uint8_t *d = uv + (size_t)r * c->w;
-      for (int x = 0; x < c->w / 2; x++) { d[2 * x] = u[x]; d[2 * x + 1] = v[x]; }
-    }
-    f->next = NULL; f->len = (int32_t)(ys * 3 / 2); f->pts = c->last_pts; f->flags = flags;
-    if (c->tail) c->tail->next = f; else c->head = f;
-    c->tail = f;
+    nv12_from_i420(f->data, c->w, c->h, img->planes[0], img->stride[0], img->planes[1], img->stride[1], img->planes[2], img->stride[2]);
   }
   return 0;
 }
@@ -140,17 +123,8 @@ API int RuVpxInput(void *p, const uint8_t *data, int32_t len, int64_t pts) {
 
 API int RuVpxOutput(void *p, uint8_t *buf, int32_t capacity, int32_t *len, int64_t *pts, int32_t *flags) {
   codec *c = p;
-  *len = 0; *pts = 0; *flags = 0;
-  if (!c) return E_INVALIDARG;
-  item *it = c->head;
-  if (!it) return 1;
-  if (it->len > capacity) return E_FAIL;
-  memcpy(buf, it->data, it->len);
-  *len = it->len; *pts = it->pts; *flags = it->flags;
-  c->head = it->next;
-  if (!c->head) c->tail = NULL;
-  free(it);
-  return 0;
+  if (!c) { *len = 0; *pts = 0; *flags = 0; return E_INVALIDARG; }
+  return queue_pop(&c->out, buf, capacity, len, pts, flags);
 }
 
 API int RuVpxDrain(void *p) {
@@ -176,7 +150,7 @@ API int RuVpxDestroy(void *p) {
   codec *c = p;
   if (!c) return E_INVALIDARG;
   vpx_codec_destroy(&c->ctx);
-  while (c->head) { item *n = c->head->next; free(c->head); c->head = n; }
+  queue_clear(&c->out);
   free(c);
   return 0;
 }
