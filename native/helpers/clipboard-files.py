@@ -72,9 +72,10 @@ def serve(definition):
             a.st_ino, a.st_uid, a.st_gid, a.st_blksize = inode, owner, group, CHUNK
             a.st_atime_ns = a.st_mtime_ns = a.st_ctime_ns = now
             a.attr_timeout = a.entry_timeout = 300
-            if inode in children: a.st_mode, a.st_nlink = stat.S_IFDIR | 0o500, 2
+            # Owner write bits so pasted copies stay editable; the mount itself is read-only.
+            if inode in children: a.st_mode, a.st_nlink = stat.S_IFDIR | 0o700, 2
             elif 2 <= inode < len(entries) + 2:
-                a.st_mode, a.st_nlink, a.st_size = stat.S_IFREG | 0o400, 1, int(entries[inode - 2]["Size"])
+                a.st_mode, a.st_nlink, a.st_size = stat.S_IFREG | 0o600, 1, int(entries[inode - 2]["Size"])
                 a.st_blocks = (a.st_size + 511) // 512
             else: raise llfuse.FUSEError(errno.ENOENT)
             return a

@@ -16,6 +16,7 @@ using System.Threading.Tasks;
 internal sealed partial class ClipboardFilesManager : IDisposable
 {
     private const string Library = "soldelin-platform";
+    private static readonly Avalonia.Input.DataFormat<byte[]> CopiedFiles = Avalonia.Input.DataFormat.CreateBytesPlatformFormat("x-special/gnome-copied-files");
     private static int available;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
@@ -415,11 +416,21 @@ internal sealed partial class ClipboardFilesManager : IDisposable
         stamp = current;
         IStorageItem[]? items = owner.Clipboard is null
             ? null : await owner.Clipboard.TryGetFilesAsync();
-        // Ownership can change while awaiting the clipboard, so it is checked again.
-        if (closed || RuFileClipboardOwns(handle) != 0) return;
         // Items without a local path become null and are rejected below. An empty clipboard yields
         // no paths, which still withdraws every peer's offer.
         paths = items?.Select(item => item.TryGetLocalPath()).ToArray() ?? [];
+        // The toolkit drops a text/uri-list that ends in NUL (libfm file managers send one), so their
+        // "copy"/"cut" line plus URI list is read instead; a list of non-file URIs still means no files.
+        if (paths.Length == 0 && owner.Clipboard is not null
+            && await owner.Clipboard.TryGetValueAsync(CopiedFiles) is { Length: > 0 } raw)
+            try
+            {
+                string text = new System.Text.UTF8Encoding(false, true).GetString(raw);
+                paths = text.IndexOf('\n') is int verb and >= 0 ? WaylandFileClipboard.Parse(text[(verb + 1)..]) : [];
+            }
+            catch (Exception error) when (error is IOException or System.Text.DecoderFallbackException) { }
+        // Ownership can change while awaiting the clipboard, so it is checked again.
+        if (closed || RuFileClipboardOwns(handle) != 0) return;
         }
         if (paths!.Length > 8192 || paths.Any(path => path is null || !Path.IsPathFullyQualified(path)))
             throw new IOException("Выберите файлы на локальном диске.");

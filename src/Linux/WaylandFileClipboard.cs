@@ -18,6 +18,8 @@ internal static class WaylandFileClipboard
     {
         if (text == null || System.Text.Encoding.UTF8.GetByteCount(text) > Limit)
             throw new IOException("Слишком много файлов для буфера.");
+        // Some sources (libfm file managers) end the list with a NUL.
+        text = text.TrimEnd('\0');
         if (text.Length == 0) return [];
         // Trailing CR is stripped so CRLF lists parse; blank and '#' comment lines are skipped.
         string[] rawLines = [.. text.Split('\n')
@@ -26,10 +28,11 @@ internal static class WaylandFileClipboard
         if (rawLines.Length > 8192) throw new IOException("Слишком много файлов для буфера.");
         return [.. rawLines.Select(line =>
         {
-            // One bad line rejects the whole list; only host-less file URIs without user info,
-            // query or fragment pass.
-            if (line.Any(c => c < ' ' || c == 127) || !Uri.TryCreate(line, UriKind.Absolute, out Uri? uri) ||
-                !uri.IsWellFormedOriginalString() || !uri.IsFile || uri.Host.Length > 0 ||
+            // One bad line rejects the whole list; only escaped (printable ASCII) host-less file
+            // URIs without user info, query or fragment pass. IsWellFormedOriginalString is not
+            // used: it refuses "%D0%9F%20W" (escaped Cyrillic next to an escaped space).
+            if (line.Any(c => c <= ' ' || c >= 127) || !Uri.TryCreate(line, UriKind.Absolute, out Uri? uri) ||
+                !uri.IsFile || uri.Host.Length > 0 ||
                 uri.UserInfo.Length > 0 || uri.Query.Length > 0 || uri.Fragment.Length > 0)
                 throw new IOException("Выберите файлы на локальном диске.");
             string path = uri.LocalPath;

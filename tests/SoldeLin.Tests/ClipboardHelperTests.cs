@@ -32,6 +32,8 @@ public class ClipboardHelperTests
             Assert.Equal(["d", "b.txt"], view.Paths.Select(Path.GetFileName));
             root = Path.GetDirectoryName(Path.GetDirectoryName(view.Paths[0]))!;
             Assert.Equal(data[1], File.ReadAllBytes(Path.Combine(view.Paths[0], "a.bin")));
+            // Owner write bits (the mount is read-only), so a file manager's pasted copy stays editable.
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(view.Paths[1]));
             allowed = false;
             Assert.Throws<UnauthorizedAccessException>(() => File.ReadAllBytes(view.Paths[1]));
         }
@@ -62,11 +64,12 @@ public class ClipboardHelperTests
             Assert.NotNull(socket);
             var copy = new ProcessStartInfo("/usr/bin/wl-copy") { RedirectStandardInput = true, ArgumentList = { "--type", "text/uri-list" } };
             copy.Environment["WAYLAND_DISPLAY"] = socket;
-            using (var process = Process.Start(copy)!) { process.StandardInput.Write("file:///tmp/a%20b\r\n# note\r\nfile:///etc/hostname\r\n"); process.StandardInput.Close(); process.WaitForExit(); }
+            using (var process = Process.Start(copy)!) { process.StandardInput.Write("file:///tmp/%D0%9F%20b\r\n# note\r\nfile:///etc/hostname\0"); process.StandardInput.Close(); process.WaitForExit(); }
             Environment.SetEnvironmentVariable("WAYLAND_DISPLAY", socket); Environment.SetEnvironmentVariable("XDG_SESSION_TYPE", "wayland");
             string[]? paths = null;
             for (int i = 0; i < 3 && paths == null; i++) paths = await WaylandFileClipboard.Read();
-            Assert.Equal(["/tmp/a b", "/etc/hostname"], paths);
+            // Escaped Cyrillic next to an escaped space, and the trailing NUL that libfm file managers send.
+            Assert.Equal(["/tmp/П b", "/etc/hostname"], paths);
         }
         finally
         {
