@@ -207,11 +207,13 @@ public sealed class SettingsWindow : Window
         {
             // A zero result counts as success, and any other result is reported as cancelled.
             int result = await Task.Run(() => SystemSetup.Run(true));
+            if (result == 0) InstalledOwner.ReloadAfterSetup();
             service.Text = result == 0 ? "Служба запущена" : "Запуск службы отменён";
         }));
         general.Children.Add(Ui.Button("Остановить службу", async () =>
         {
             int result = await Task.Run(() => SystemSetup.Run(false));
+            if (result == 0) InstalledOwner.ReloadAfterSetup();
             service.Text = result == 0 ? "Служба остановлена. Входящие подключения недоступны." : "Остановка службы отменена";
         }));
         general.Children.Add(Ui.Button("Обновления EvveRa", async () =>
