@@ -12,6 +12,7 @@
  * Not emulated: the cursor in frames, more than one monitor, a real restart (only logged). */
 #define _GNU_SOURCE
 #include "capture_protocol.h"
+#include "../../native/include/nv12.h"
 #include <X11/Xlib.h>
 #include <X11/Xutil.h>
 #include <X11/extensions/XTest.h>
@@ -93,7 +94,7 @@ static int pointer(Client *c, int a, int b, int v)
   return 0;
 }
 
-/* NV12, BT.601 limited range, 2x2 chroma average, from a 32-bit BGRX image. */
+/* One frame of the root window as NV12 in a memfd (32-bit images only). */
 static int frame_memfd(int w, int h)
 {
   XImage *image = XGetImage(x, DefaultRootWindow(x), 0, 0, (unsigned)w, (unsigned)h, AllPlanes, ZPixmap);
@@ -106,21 +107,7 @@ static int frame_memfd(int w, int h)
     XDestroyImage(image);
     return -1;
   }
-  uint8_t *uv = out + (size_t)w * h;
-  for (int y = 0; y < h; y += 2)
-    for (int xx = 0; xx < w; xx += 2) {
-      int sr = 0, sg = 0, sb = 0;
-      for (int dy = 0; dy < 2; dy++)
-        for (int dx = 0; dx < 2; dx++) {
-          const uint8_t *p = (const uint8_t *)image->data + (size_t)(y + dy) * image->bytes_per_line + (size_t)(xx + dx) * 4;
-          int b = p[0], g = p[1], r = p[2];
-          out[(size_t)(y + dy) * w + xx + dx] = (uint8_t)(((66 * r + 129 * g + 25 * b + 128) >> 8) + 16);
-          sr += r; sg += g; sb += b;
-        }
-      sr = (sr + 2) / 4; sg = (sg + 2) / 4; sb = (sb + 2) / 4;
-      uv[(size_t)(y / 2) * w + xx] = (uint8_t)(((-38 * sr - 74 * sg + 112 * sb + 128) >> 8) + 128);
-      uv[(size_t)(y / 2) * w + xx + 1] = (uint8_t)(((112 * sr - 94 * sg - 18 * sb + 128) >> 8) + 128);
-    }
+  nv12((const uint32_t *)image->data, image->bytes_per_line / 4, w, h, out);
   munmap(out, size);
   XDestroyImage(image);
   return fd;
