@@ -160,7 +160,7 @@ sealed class ClipboardCache:IDisposable
     /// unchanged.
     /// </summary>
     internal ClipboardCache(string? root=null,Func<long>? available=null,long quota=Quota,long reserve=Reserve)
-    { this.root=Path.GetFullPath(root??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"soldelin","clipboard-cache")); this.available=available??(()=>new DriveInfo(this.root).AvailableFreeSpace); this.quota=quota; this.reserve=reserve; CheckPath(this.root); Directory.CreateDirectory(this.root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); File.SetUnixFileMode(this.root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); CheckPath(this.root); }
+    { this.root=Path.GetFullPath(root??Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData,Environment.SpecialFolderOption.Create),"soldelin","clipboard-cache")); this.available=available??(()=>new DriveInfo(this.root).AvailableFreeSpace); this.quota=quota; this.reserve=reserve; CheckPath(this.root); Directory.CreateDirectory(this.root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); File.SetUnixFileMode(this.root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); CheckPath(this.root); }
     static void CheckPath(string path)
     {
         var item=Path.GetFullPath(path);

@@ -34,7 +34,7 @@ public sealed class Profile : IDisposable
     }
     /// <summary>The installed owner's profile for that owner, else the per-user folder.</summary>
     public static string Default => InstalledOwner.Current.IsCurrentUser ? InstalledOwner.Current.ProfilePath
-        : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "soldelin");
+        : System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "soldelin");
     /// <summary>An existing link is refused; a missing path is left to the caller.</summary>
     public static void RejectLink(string? path)
     {

@@ -38,6 +38,25 @@ public class StartTests
         finally { Directory.Delete(path, true); }
     }
 
+    // A new account has no ~/.local/share yet: the profile and the clipboard cache still land there, not in the current folder.
+    [Fact]
+    public void ProfileAndClipboardCacheAreCreatedUnderAFreshHome()
+    {
+        var home = Path.Combine(Path.GetTempPath(), "soldelin-home-" + Guid.NewGuid().ToString("N"));
+        string? oldHome = Environment.GetEnvironmentVariable("HOME"), oldData = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Directory.CreateDirectory(home);
+        try
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
+            Assert.Equal(Path.Combine(home, ".local", "share", "soldelin"), Profile.Default);
+            Directory.Delete(Path.Combine(home, ".local"), true);
+            using (new SoldeLin.Client.ClipboardCache()) { }
+            Assert.True(Directory.Exists(Path.Combine(home, ".local", "share", "soldelin", "clipboard-cache")));
+        }
+        finally { Environment.SetEnvironmentVariable("HOME", oldHome); Environment.SetEnvironmentVariable("XDG_DATA_HOME", oldData); Directory.Delete(home, true); }
+    }
+
     [Fact]
     public void AnnotationsRoundTripAndRejectBadGeometry()
     {
