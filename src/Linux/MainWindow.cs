@@ -695,10 +695,15 @@ public sealed class MainWindow : Window
             new FileWindow(runtime, value).Show(this);
             return;
         }
+        Join(new ViewerWindow(runtime, value, ReceiveClipboard), value);
+    }
+
+    /// <summary>Shows a viewer window joined to the clipboard poll and the history; a reconnected window comes here too.</summary>
+    internal void Join(ViewerWindow viewer, string value)
+    {
         // The store is captured when connecting, so thumbnails and names land in the history of
         // the account that was active then, even if the user switches accounts later.
         HistoryStore store = History;
-        ViewerWindow viewer = new ViewerWindow(runtime, value, ReceiveClipboard);
         viewer.RemoteReady += info =>
         {
             // The SaveHistory preference is read on every event, so turning it off stops recording

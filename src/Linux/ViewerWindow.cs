@@ -150,10 +150,10 @@ public sealed class ViewerWindow:Window
     statistics.IsVisible=UiPreferences.Load().ShowQualityMonitor;
     reconnect=Ui.Button("Подключиться ещё раз",()=>
     {
-      // Reconnecting opens a fresh window with a new session for the same target, then closes this
-      // one.
+      // Reconnecting opens a fresh window with a new session for the same target, joined to the main
+      // window like the first, then closes this one.
       var next=new ViewerWindow(runtime,targetId,receiveClipboard);
-      if(Owner is Window owner)next.Show(owner);else next.Show();
+      if(Owner is MainWindow main)main.Join(next,targetId);else if(Owner is Window owner)next.Show(owner);else next.Show();
       Close();
     },false);
     reconnect.IsVisible=false;
