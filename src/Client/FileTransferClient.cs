@@ -382,8 +382,9 @@ public sealed class FileTransferClient:IDisposable {
                     }
                 });
             } else {
-                // The size reported by the remote must equal the listed size passed to Download.
-                if((long)accepted.Number(4)!=total) throw new System.IO.IOException("Размер файла изменился. Обновите список");
+                // The size reported by the remote must equal the listed size passed to Download;
+                // otherwise the job fails and the session stays, so the list can be refreshed.
+                if((long)accepted.Number(4)!=total) { Fail("Размер файла изменился. Обновите список",active); return; }
                 send(Action(9,new Writer().Number(1,(uint)active).Signed(2,0).Number(4,0)));
             }
             return;

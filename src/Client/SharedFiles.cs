@@ -47,7 +47,7 @@ public sealed class SharedFiles
         TransferPaths.PathText(path);
         if (string.IsNullOrEmpty(path)) path = Root;
         var full = Path.GetFullPath(path);
-        // Base matches the root itself, because GetFullPath returns it without a trailing slash.
+        // Base matches the root itself when GetFullPath returns it without a trailing slash.
         if (full != Base && !full.StartsWith(Root, StringComparison.Ordinal))
             throw new IOException("Путь вне разрешённой папки.");
         CheckAncestors(full);
@@ -78,8 +78,8 @@ public sealed class SharedFiles
 
     public void ProtectRoot(string path)
     {
-        // Throws when the path is the shared root itself.
-        if (Resolve(path) == Base)
+        // Throws when the path is the shared root itself, with or without a trailing slash.
+        if (Path.TrimEndingDirectorySeparator(Resolve(path)) == Base)
             throw new IOException("Нельзя изменить корневую папку.");
     }
 }

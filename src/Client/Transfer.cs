@@ -168,7 +168,7 @@ int index=value.Signed(2);if(index<0||index>=job.Entries.Length||job.Entries[ind
 lock(job.Gate){
 // Only one file at a time: Index -1 with no stream means idle.
 if(job.Stream!=null||job.Index>=0)throw new IOException();job.Index=index;job.Destination=share.Resolve(job.Entries[index].Path,true);share.MakeDirectory(Path.GetDirectoryName(job.Destination));
-job.Existing=File.Exists(job.Destination);
+job.Existing=File.Exists(job.Destination);job.Replace=false;
 // An existing destination is reported back, and the upload waits for Confirm before anything is
 // written.
 if(job.Existing){var current=new FileInfo(job.Destination);job.OldLength=current.Length;job.OldTime=current.LastWriteTimeUtc;send(Response(5,new Writer().Number(1,(uint)job.Id).Signed(2,index).Number(3,Unix(current.LastWriteTimeUtc)).Number(4,(ulong)current.Length).Number(5,1)));}
