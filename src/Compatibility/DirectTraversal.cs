@@ -323,7 +323,7 @@ public static class DirectTraversal {
   static TlsChannel AcceptLocalHost(DeviceIdentity identity,
       RouteTable routes, byte[] address, string relay, Action<TlsChannel> opening) {
     // Validate the invitation address before registering the relay candidate.
-    _ = RendezvousAddress.Decode(address, routes.Traversal.Laboratory);
+    _ = RendezvousAddress.Decode(address, (routes.Traversal ?? throw new IOException("Direct route disabled")).Laboratory);
     routes.Relay(relay);
     TcpListener listener = null;
     TlsChannel directory = null;
