@@ -36,7 +36,7 @@ public sealed class HistoryStore
     /// <summary>
     /// RemoteName is cut to 256 characters to pass Validate. An invalid id still throws in Save.
     /// </summary>
-    public void Seen(string id,string name){var c=contacts.TryGetValue(id,out var old)?old:new Contact{Id=id};c.RemoteName=name.Length>256?name[..256]:name;c.Seen=DateTime.UtcNow;Save(c);}
+    public void Seen(string id,string name){var c=contacts.TryGetValue(id,out var old)?old.Copy():new Contact{Id=id};c.RemoteName=name.Length>256?name[..256]:name;c.Seen=DateTime.UtcNow;Save(c);}
     public void Thumbnail(string id,byte[] png)
     {
         if(!IdentityMessage.ValidId(id)||png.Length>1048576)throw new ArgumentException("Thumbnail bounds");
@@ -58,10 +58,10 @@ public sealed class HistoryStore
     public void Merge(Dictionary<string,object?> cloud){
         var live=new HashSet<string>();
         // A duplicate ID throws midway, and rows before it are already saved.
-        foreach(var row in AccountJson.Rows(cloud,"contacts")){var id=AccountJson.Text(row,"id");if(!live.Add(id))throw new InvalidDataException("Повторяющийся ID адресной книги.");var c=contacts.TryGetValue(id,out var old)?old:new Contact{Id=id};c.Name=AccountJson.Text(row,"name");c.Favorite=AccountJson.Flag(row,"favorite");c.InBook=true;c.Revision=AccountJson.Number(row,"revision",0);Save(c);}
+        foreach(var row in AccountJson.Rows(cloud,"contacts")){var id=AccountJson.Text(row,"id");if(!live.Add(id))throw new InvalidDataException("Повторяющийся ID адресной книги.");var c=contacts.TryGetValue(id,out var old)?old.Copy():new Contact{Id=id};c.Name=AccountJson.Text(row,"name");c.Favorite=AccountJson.Flag(row,"favorite");c.InBook=true;c.Revision=AccountJson.Number(row,"revision",0);Save(c);}
         // Contacts dropped from the cloud stay as history but lose book membership, favorite and
         // revision.
-        foreach(var c in contacts.Values.Where(c=>c.InBook&&!live.Contains(c.Id)).ToArray()){c.InBook=false;c.Favorite=false;c.Revision=0;Save(c);}
+        foreach(var c in contacts.Values.Where(c=>c.InBook&&!live.Contains(c.Id)).Select(c=>c.Copy()).ToArray()){c.InBook=false;c.Favorite=false;c.Revision=0;Save(c);}
     }
 }
-public sealed class Contact{public string Id{get;set;}="";public string Name{get;set;}="";public string RemoteName{get;set;}="";public bool Favorite{get;set;}public bool InBook{get;set;}public long Revision{get;set;}public DateTime Seen{get;set;}public string Display=>!string.IsNullOrWhiteSpace(Name)?Name:!string.IsNullOrWhiteSpace(RemoteName)?RemoteName:Id;}
+public sealed class Contact{public string Id{get;set;}="";public string Name{get;set;}="";public string RemoteName{get;set;}="";public bool Favorite{get;set;}public bool InBook{get;set;}public long Revision{get;set;}public DateTime Seen{get;set;}public string Display=>!string.IsNullOrWhiteSpace(Name)?Name:!string.IsNullOrWhiteSpace(RemoteName)?RemoteName:Id;internal Contact Copy()=>(Contact)MemberwiseClone();}

@@ -104,5 +104,5 @@ public sealed class LinuxAccount {
   DeviceIssue=AccountJson.Text(value,"message","");return value;}}
  public void FinishMove(Runtime runtime,string code){lock(gate){if(string.IsNullOrWhiteSpace(code)||code.Length>128)throw new ArgumentException("Введите код переноса.");
   var challenge=Execute("challenge",new{});var data=runtime.LegacyAccountDeviceProof(AccountJson.Text(challenge,"nonce",""));data["code"]=code;
-  state=Execute("device-move-finish",data);DeviceIssue=null;}}
+  Execute("device-move-finish",data);DeviceIssue=null;}}
 }

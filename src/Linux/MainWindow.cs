@@ -821,13 +821,16 @@ public sealed class MainWindow : Window
             if (!trustPrompt && request.Length > 0 && request != declinedTrust)
             {
                 trustPrompt = true;
-                if (await Confirm("Подтверждение сертификата сети",
-                    SchoolNetworkTrust.IsRostelecom(request)
-                        ? "В этой сети защищённый трафик проверяется сертификатом Ростелекома. Разрешить РуЭкран использовать этот сертификат для подключения через настроенный прокси? Разрешение действует только для РуЭкран и этого прокси."
-                        : "Сеть не позволяет проверить отзыв сертификата. Продолжить подключение РуЭкран в этой сети? Имя сервера и цепочка сертификата остаются обязательными."))
-                    runtime.ApproveNetworkTrust(request);
-                else declinedTrust = request;
-                trustPrompt = false;
+                try
+                {
+                    if (await Confirm("Подтверждение сертификата сети",
+                        SchoolNetworkTrust.IsRostelecom(request)
+                            ? "В этой сети защищённый трафик проверяется сертификатом Ростелекома. Разрешить РуЭкран использовать этот сертификат для подключения через настроенный прокси? Разрешение действует только для РуЭкран и этого прокси."
+                            : "Сеть не позволяет проверить отзыв сертификата. Продолжить подключение РуЭкран в этой сети? Имя сервера и цепочка сертификата остаются обязательными."))
+                        runtime.ApproveNetworkTrust(request);
+                    else declinedTrust = request;
+                }
+                finally { trustPrompt = false; }
             }
         }
         catch (Exception exception) { status.Text = exception.Message; }

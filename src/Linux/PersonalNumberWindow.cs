@@ -266,7 +266,7 @@ internal sealed class PersonalNumberWindow:Window{
             status.Text=PersonalIdPayment.Message(state);
             if(!PersonalIdPayment.Terminal(state)){SetPayment();return;}
             timer.Stop();order=0;checkout=null;
-            device.IsEnabled=number.IsEnabled=true;submit.Content="Купить ID · "+PersonalIdPayment.Price(account.State);
+            device.IsEnabled=number.IsEnabled=true;PromoBusy(false);submit.Content="Купить ID · "+PersonalIdPayment.Price(account.State);
             if(state=="fulfilled"){
                 if(freeOrder)status.Text="Персональный ID получен по промокоду и закреплён за устройством.";
                 await Task.Run(()=>account.Refresh());

@@ -53,10 +53,10 @@ static class ViewerFunctionalLabTest{
    viewer.Clipboard+=packet=>{if(!packet.Compressed&&Encoding.UTF8.GetString(packet.Data)==marker+"-clipboard-reply")clipboard.Set();};
    viewer.Faulted+=error=>{failure=error;first.Set();};
    viewer.Start();
+   try{
    // Wait at most 20 s. A fault or a wake without any frame also fails.
    if(!first.WaitOne(20000)||failure!=null||received==0)throw new IOException("Linux viewer first-frame acceptance",failure);
    if(!viewer.HasPermission(Permission.Recording))throw new IOException("Fixture recording permission missing");
-   try{
    viewer.SendChat(marker);
    viewer.SendClipboard(Encoding.UTF8.GetBytes(marker+"-clipboard"));
    string? session=null;var outgoingClipboard=false;var deadline=Environment.TickCount64+5000;
