@@ -241,11 +241,11 @@ public static class DirectTraversal {
   internal static TlsChannel AcceptHost(DeviceIdentity identity,
       RouteTable routes, byte[] address, bool local, string relay,
       Action<TlsChannel> opening) {
+    TraversalRoute traversal = routes.Traversal;
+    if (traversal == null) throw new IOException("Direct route disabled");
     // A LAN-only grant without identity proof never starts with WAN traffic.
     if (local && !routes.Registration.RequireIdentityProof)
       return AcceptLocalHost(identity, routes, address, relay, opening);
-    TraversalRoute traversal = routes.Traversal;
-    if (traversal == null) throw new IOException("Direct route disabled");
     IPEndPoint remote = RendezvousAddress.Decode(address, traversal.Laboratory);
     TcpListener listener = null;
     TlsChannel directory = null, punch = null, won = null;
@@ -323,7 +323,7 @@ public static class DirectTraversal {
   static TlsChannel AcceptLocalHost(DeviceIdentity identity,
       RouteTable routes, byte[] address, string relay, Action<TlsChannel> opening) {
     // Validate the invitation address before registering the relay candidate.
-    _ = RendezvousAddress.Decode(address, (routes.Traversal ?? throw new IOException("Direct route disabled")).Laboratory);
+    _ = RendezvousAddress.Decode(address, routes.Traversal.Laboratory);
     routes.Relay(relay);
     TcpListener listener = null;
     TlsChannel directory = null;
